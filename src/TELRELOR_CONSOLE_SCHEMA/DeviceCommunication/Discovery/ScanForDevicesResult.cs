@@ -1,0 +1,28 @@
+namespace TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Discovery
+{
+    /// <summary>
+    /// Result of starting a scan.
+    /// </summary>
+    public class ScanForDevicesResult
+    {
+        /// <summary>
+        /// Whether or not the call was successful.
+        /// </summary>
+        public bool Success { get; set; }
+
+        /// <summary>
+        /// In case success is false this is a ScanResultErrorCode value.
+        /// </summary>
+        public uint ErrorCode { get; set; }
+
+        /// <summary>
+        /// In case success is false this will provide more detailed information about what went wrong.
+        /// </summary>
+        public string ErrorMessage { get; set; }
+
+        /// <summary>
+        /// In case success is true this is the ScanningType that was started.
+        /// </summary>
+        public uint InitiatedScanType { get; set; }
+    }
+}
