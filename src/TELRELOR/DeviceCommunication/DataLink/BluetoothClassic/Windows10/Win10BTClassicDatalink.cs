@@ -185,8 +185,8 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10 {
         public int ConnectionProtocol => 1;
 
         /// <summary>
-        /// Counts every frame ever received, including ones already read, not just the unread ones.
+        /// Counts the frames received and not yet read.
         /// </summary>
-        public int FramesReady => _btFrameBuffer.Count;
+        public int FramesReady => _btFrameBuffer.Count - _consumeIndex;
     }
 }
