@@ -88,8 +88,9 @@ namespace Windows.Devices.Enumeration
 
         public static Task<DeviceInformation> CreateFromIdAsync(string deviceId, IEnumerable<string> additionalProperties, DeviceInformationKind kind)
         {
-            var lowEnergy = SimulatedRadio.FromId(deviceId, true) != null;
-            var device = lowEnergy ? SimulatedRadio.FromId(deviceId, true) : SimulatedRadio.FromId(deviceId, false);
+            var device = SimulatedRadio.FromId(deviceId, true);
+            var lowEnergy = device != null;
+            device ??= SimulatedRadio.FromId(deviceId, false);
             if (device == null)
                 return Task.FromException<DeviceInformation>(new ArgumentException($"No device has the id [{deviceId}]"));
             return Task.FromResult(new DeviceInformation(device, lowEnergy, additionalProperties));

@@ -92,6 +92,7 @@ namespace DeviceCommunication.Tests
             var finished = new TaskCompletionSource<bool>();
             _discoverer.OnDeviceDiscovered += (sender, device) => found.Enqueue(device);
             _discoverer.OnScanFinished += (sender, args) => finished.TrySetResult(true);
+            Assert.False((await _discoverer.StopScanForDevicesAsync()).Success);
 
             Assert.Equal((uint)ScanningType.LowEnergy, (await _discoverer.ScanForDevicesAsync((int)ScanningType.LowEnergy)).InitiatedScanType);
             await Within(finished);
