@@ -21,7 +21,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public enum GattWriteOption
     {
-        WriteWithResponse = 0,
         WriteWithoutResponse = 1
     }
 

@@ -19,16 +19,12 @@ namespace Windows.Devices.Bluetooth
 
     public enum BluetoothCacheMode
     {
-        Cached = 0,
         Uncached = 1
     }
 
     public enum BluetoothError
     {
-        Success = 0,
-        RadioNotAvailable = 1,
-        DeviceNotConnected = 3,
-        OtherError = 4
+        Success = 0
     }
 
     public class BluetoothClassOfDevice

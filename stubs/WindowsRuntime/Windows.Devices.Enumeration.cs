@@ -12,7 +12,6 @@ namespace Windows.Devices.Enumeration
 {
     public enum DeviceInformationKind
     {
-        Unknown = 0,
         AssociationEndpoint = 5
     }
 
@@ -35,9 +34,6 @@ namespace Windows.Devices.Enumeration
 
     public enum DevicePairingProtectionLevel
     {
-        Default = 0,
-        None = 1,
-        Encryption = 2,
         EncryptionAndAuthentication = 3
     }
 
