@@ -33,6 +33,14 @@ namespace DeviceCommunication.Tests
             var timedOut = await link.readFrameAsync(200);
             Assert.Equal((false, 10), (timedOut.Success, timedOut.ErrorCode));
 
+            // Two frames that arrive in one read come back as two, oldest first.
+            var bothReady = new TaskCompletionSource<bool>();
+            link.OnFrameReady += (sender, args) => { if (link.FramesReady == 2) bothReady.TrySetResult(true); };
+            Assert.True((await link.SendAsync(new byte[] { 1, 0xC0, 2, 0xC0 })).Success);
+            await Within(bothReady);
+            Assert.Equal(new byte[] { 1, 0xC0 }, (await link.readFrameAsync(1000)).Data);
+            Assert.Equal(new byte[] { 2, 0xC0 }, (await link.readFrameAsync(1000)).Data);
+
             Assert.True((await link.Disconnect()).Success);
             Assert.Equal("C1", await Within(disconnected));
             Assert.Equal(12, (await link.Disconnect()).ErrorCode);

@@ -103,23 +103,21 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10 {
                 } catch (Exception) {
                 }
 
-                // Bytes build up across reads until one read ends on SLIP_END; a frame boundary in
-                // the middle of a read is not split there.
-                _btFrameBufferChunk.AddRange(thisFramesBytes.ToArray());
+                // Bytes build up across reads; a frame is cut at every SLIP_END byte.
+                foreach (var b in thisFramesBytes) {
+                    _btFrameBufferChunk.Add(b);
 
-                // If no bytes have arrived yet, the index here is -1 and this throws.
-                if (_btFrameBufferChunk[_btFrameBufferChunk.Count - 1] == SLIP_END) {
+                    if (b == SLIP_END) {
 
-                    //Lock and age in
-                    lock (_btFrameBufferLock) {
-                        _btFrameBuffer.Add(_btFrameBufferChunk.ToArray());
-                        _btFrameBufferChunk = new List<byte>();
+                        //Lock and age in
+                        lock (_btFrameBufferLock) {
+                            _btFrameBuffer.Add(_btFrameBufferChunk.ToArray());
+                            _btFrameBufferChunk = new List<byte>();
+                        }
+
+                        //Fire off OBSN event
+                        OnFrameReady?.Invoke(this, EventArgs.Empty);
                     }
-
-                    //Fire off OBSN event
-                    OnFrameReady?.Invoke(this, EventArgs.Empty);
-
-                    thisFramesBytes = null;
                 }
             }
         }
