@@ -66,6 +66,7 @@ namespace Windows.Devices.Bluetooth
         internal event Action ClassicStatusChanged;
         internal event Action LowEnergyStatusChanged;
         private EchoStream _socketStream;
+        private readonly HashSet<object> _lowEnergyHolders = new HashSet<object>();
 
         internal bool Speaks(bool lowEnergy) => lowEnergy ? IsLowEnergy : IsClassic;
 
@@ -87,16 +88,25 @@ namespace Windows.Devices.Bluetooth
             ClassicStatusChanged?.Invoke();
         }
 
-        internal void OpenLowEnergyLink()
+        /// <summary>The LE link stays up while any device object that reached the services holds it.</summary>
+        internal void OpenLowEnergyLink(object holder)
         {
+            _lowEnergyHolders.Add(holder);
             if (LowEnergyConnected)
                 return;
             LowEnergyConnected = true;
             LowEnergyStatusChanged?.Invoke();
         }
 
+        internal void ReleaseLowEnergyLink(object holder)
+        {
+            if (_lowEnergyHolders.Remove(holder) && _lowEnergyHolders.Count == 0)
+                DropLowEnergyLink();
+        }
+
         internal void DropLowEnergyLink()
         {
+            _lowEnergyHolders.Clear();
             if (!LowEnergyConnected)
                 return;
             LowEnergyConnected = false;

@@ -79,7 +79,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public ushort MaxPduSize => _device.MaxPduSize;
     }
 
-    public class GattDeviceService
+    public class GattDeviceService : IDisposable
     {
         private readonly Guid[] _characteristics;
 
@@ -103,6 +103,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
                 return Task.FromResult(new GattCharacteristicsResult(GattCommunicationStatus.Unreachable, new List<GattCharacteristic>()));
             var found = _characteristics.Where(uuid => uuid == characteristicUuid).Select(uuid => new GattCharacteristic(this, uuid)).ToList();
             return Task.FromResult(new GattCharacteristicsResult(GattCommunicationStatus.Success, found));
+        }
+
+        /// <summary>The stand-in's LE link is held by the device object, not by its services.</summary>
+        public void Dispose()
+        {
         }
     }
 

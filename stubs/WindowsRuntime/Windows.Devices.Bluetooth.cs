@@ -85,7 +85,10 @@ namespace Windows.Devices.Bluetooth
             return Task.FromResult(new RfcommDeviceServicesResult(BluetoothError.Success, services));
         }
 
-        public void Dispose() => _device.DropClassicLink();
+        /// <summary>The Classic link is its socket's, so it stays up.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>An LE device; every object for one address shares that device's state.</summary>
@@ -122,11 +125,11 @@ namespace Windows.Devices.Bluetooth
         {
             if (!_device.InRange)
                 return Task.FromResult(new GattDeviceServicesResult(GattCommunicationStatus.Unreachable, new List<GattDeviceService>()));
-            _device.OpenLowEnergyLink();
+            _device.OpenLowEnergyLink(this);
             var services = _device.GattServices.Select(service => new GattDeviceService(_device, service.Key, service.Value)).ToList();
             return Task.FromResult(new GattDeviceServicesResult(GattCommunicationStatus.Success, services));
         }
 
-        public void Dispose() => _device.DropLowEnergyLink();
+        public void Dispose() => _device.ReleaseLowEnergyLink(this);
     }
 }

@@ -16,9 +16,10 @@ namespace Windows.Networking.Sockets
         PlainSocket = 0
     }
 
-    public class StreamSocket
+    public class StreamSocket : IDisposable
     {
         private EchoStream _stream;
+        private SimulatedDevice _device;
 
         public IInputStream InputStream => _stream;
         public IOutputStream OutputStream => _stream;
@@ -32,8 +33,12 @@ namespace Windows.Networking.Sockets
             if (device == null || !device.InRange || !device.HasSerialPort)
                 return Task.FromException(new InvalidOperationException($"No serial port answers at [{remoteHostName.RawName}] {remoteServiceName}"));
             _stream = device.OpenClassicLink();
+            _device = device;
             return Task.CompletedTask;
         }
+
+        /// <summary>Closing the socket drops the device's Classic link.</summary>
+        public void Dispose() => _device?.DropClassicLink();
     }
 
     /// <summary>Both ends of a socket to a device that sends back every byte it receives.</summary>

@@ -61,6 +61,9 @@ namespace DeviceCommunication.Tests
             Assert.Contains("Could not pair", result.ErrorMessage);
 
             Assert.Equal(2, (await _connector.ConnectToDeviceAsync("C1", 7)).ErrorCode);
+
+            var unknown = await _connector.ConnectToDeviceAsync("C9", ConnectionType.BT_CLASSIC);
+            Assert.Equal((false, 3), (unknown.Success, unknown.ErrorCode));
         }
 
         [Fact]

@@ -73,6 +73,8 @@ namespace DeviceCommunication.Tests
             Assert.True((await link.Disconnect()).Success);
             var read = await link.readFrameAsync(1000);
             Assert.Equal((false, 11), (read.Success, read.ErrorCode));
+            var sent = await link.SendAsync(new byte[] { 1 });
+            Assert.Equal((false, 9), (sent.Success, sent.ErrorCode));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using SELNOTOR.DeviceCommunication.Discovery.Windows10;
 using TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Discovery;
@@ -81,6 +82,30 @@ namespace DeviceCommunication.Tests
             Assert.True((await _discoverer.StopScanForDevicesAsync()).Success);
             await Within(finished);
             Assert.False((await _discoverer.StopScanForDevicesAsync()).Success);
+        }
+
+        [Fact]
+        public async Task Scan_DeviceThatVanishesWhileItsEventsAreHandled()
+        {
+            // As in an app without a synchronization context, a handler's exception ends the process.
+            SynchronizationContext.SetSynchronizationContext(null);
+            SimulatedRadio.InquiryMilliseconds = 10000;
+            var device = AddClassic(0xAB);
+            device.IsLowEnergy = true;
+            var updated = new ConcurrentQueue<DiscoveredDevice>();
+            var removed = new ConcurrentQueue<DiscoveredDevice>();
+            _discoverer.OnDeviceUpdated += (sender, found) => { updated.Enqueue(found); SimulatedRadio.Devices.Remove(device); };
+            _discoverer.OnDeviceRemoved += (sender, found) => { removed.Enqueue(found); SimulatedRadio.Devices.Remove(device); };
+            await _discoverer.ScanForDevicesAsync((int)ScanningType.Dual);
+
+            // Its Classic and LE entries change together; the lookup for the second one fails.
+            device.Name = "Renamed";
+            Assert.Equal(new[] { "AB" }, updated.Select(found => found.Id));
+            SimulatedRadio.Devices.Add(device);
+            device.InRange = false;
+            Assert.Equal(new[] { ("AB", DiscoveredDevice.ConnectionTypeEnum.BT_CLASSIC), ("BluetoothLE#0000000000AB", DiscoveredDevice.ConnectionTypeEnum.UNKNOWN) },
+                removed.Select(found => (found.Id, found.ConnectionType)));
+            await _discoverer.StopScanForDevicesAsync();
         }
 
         [Fact]

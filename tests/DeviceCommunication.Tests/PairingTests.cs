@@ -34,12 +34,16 @@ namespace DeviceCommunication.Tests
 
             Assert.False((await Windows10DevicePairing.PairDeviceAsync("E1", ConnectionType.BT_LE, address => "0000")).Success);
             Assert.False(wrongPin.IsPaired);
-            Assert.True((await Windows10DevicePairing.PairDeviceAsync("E2", ConnectionType.BT_LE, noCallback)).Success);
+            // A PIN match is accepted only when the caller gives the PIN that the device shows.
+            Assert.False((await Windows10DevicePairing.PairDeviceAsync("E2", ConnectionType.BT_LE, address => "9999")).Success);
+            Assert.True((await Windows10DevicePairing.PairDeviceAsync("E2", ConnectionType.BT_LE, address => "0000")).Success);
             Assert.True((await Windows10DevicePairing.PairDeviceAsync("C1", ConnectionType.BT_CLASSIC, noCallback)).Success);
             Assert.True(classic.IsPaired);
             Assert.True((await Windows10DevicePairing.PairDeviceAsync("C1", ConnectionType.BT_CLASSIC, noCallback)).Success);
             Assert.Equal(1, (await Windows10DevicePairing.PairDeviceAsync("zz", ConnectionType.BT_CLASSIC, noCallback)).ErrorCode);
             Assert.False((await Windows10DevicePairing.PairDeviceAsync("C1", 3, noCallback)).Success);
+            Assert.False((await Windows10DevicePairing.PairDeviceAsync("C9", ConnectionType.BT_CLASSIC, noCallback)).Success);
+            Assert.False((await Windows10DevicePairing.PairDeviceAsync("E9", ConnectionType.BT_LE, noCallback)).Success);
         }
 
         [Fact]
@@ -59,6 +63,7 @@ namespace DeviceCommunication.Tests
 
             Assert.True((await Windows10DevicePairing.UnpairAsync("E1", ConnectionType.BT_LE)).Success);
             Assert.False((await Windows10DevicePairing.UnpairAsync("E1", 3)).Success);
+            Assert.False((await Windows10DevicePairing.UnpairAsync("E9", ConnectionType.BT_LE)).Success);
         }
     }
 }

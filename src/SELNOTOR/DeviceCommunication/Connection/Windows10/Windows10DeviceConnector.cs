@@ -94,6 +94,16 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             }
 
             var device = await BluetoothDevice.FromBluetoothAddressAsync(address);
+
+            if (device == null)
+            {
+                return new ConnectToDiveComputerResult
+                {
+                    Success = false,
+                    ErrorMessage = "Could not connect to device",
+                    ErrorCode = 3
+                };
+            }
             
             // Only the serial port RFCOMM service is looked for. The first match is used.
             var serviceResult = await device.GetRfcommServicesForIdAsync(RfcommServiceId.SerialPort);
@@ -143,6 +153,8 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             }
             catch (Exception e)
             {
+                socket.Dispose();
+                device.Dispose();
                 // Each failed attempt waits 500 ms before trying again. With four retries, that
                 // adds at most 2 s of waiting before the exception is reported.
                 if (retries > 0)
@@ -212,7 +224,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             
             // Returns null when no LE device is known at this address, which is reported as error
             // code 3.
-            var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
+            using var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
 
 
             if (device == null)
@@ -277,6 +289,8 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                         result.ConnectionProtocols.Add((int) ConnectionType.LEGACY_TORDEFEN);
                     }
 
+                    foreach (var service in services)
+                        service.Dispose();
                     break;
                 default:
                     result = new QueryConnectionProtocolResult

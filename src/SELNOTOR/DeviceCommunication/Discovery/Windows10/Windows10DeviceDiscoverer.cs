@@ -242,9 +242,9 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
                 // EnumerationCompleted fires once the initial device list has been reported, so
                 // stopping here turns every scan into a one-shot pass; the resulting Stopped event
                 // is what raises OnScanFinished.
-                if (_bluetoothDeviceWatcher.Status != DeviceWatcherStatus.Stopped)
+                if (sender.Status != DeviceWatcherStatus.Stopped)
                 {
-                    _bluetoothDeviceWatcher.Stop();
+                    sender.Stop();
                 }
             };
 
@@ -259,13 +259,33 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
             {
                 //To avoid seperate win32 library as outlined in SO: https://stackoverflow.com/questions/15950750/getting-the-native-device-information-when-scanning-for-bluetooth-le-devices-us
                 //The Removed event does NOT respect the addlProperties, so they have to be explicitly reapplied when querying for information about the device
-                OnDeviceRemoved?.Invoke(sender, await new DiscoveredDevice().FromDeviceInformation(await DeviceInformation.CreateFromIdAsync(args.Id, additionalProps, args.Kind)));
+                DiscoveredDevice removedDevice;
+                try
+                {
+                    removedDevice = await new DiscoveredDevice().FromDeviceInformation(await DeviceInformation.CreateFromIdAsync(args.Id, additionalProps, args.Kind));
+                }
+                catch (Exception)
+                {
+                    // A device that is already gone is reported as an UNKNOWN entry keyed by its system id.
+                    removedDevice = new DiscoveredDevice { Id = args.Id, ConnectionType = DiscoveredDevice.ConnectionTypeEnum.UNKNOWN };
+                }
+                OnDeviceRemoved?.Invoke(sender, removedDevice);
             };
             _bluetoothDeviceWatcher.Updated += async (sender, args) =>
             {
                 //To avoid seperate win32 library as outlined in SO: https://stackoverflow.com/questions/15950750/getting-the-native-device-information-when-scanning-for-bluetooth-le-devices-us
                 //The Updated event does NOT respect the addlProperties, so they have to be explicitly reapplied when querying for information about the device
-                OnDeviceUpdated?.Invoke(sender, await new DiscoveredDevice().FromDeviceInformation(await DeviceInformation.CreateFromIdAsync(args.Id, additionalProps, args.Kind)));
+                DeviceInformation updatedDevice;
+                try
+                {
+                    updatedDevice = await DeviceInformation.CreateFromIdAsync(args.Id, additionalProps, args.Kind);
+                }
+                catch (Exception)
+                {
+                    // The device is already gone, so the update is skipped.
+                    return;
+                }
+                OnDeviceUpdated?.Invoke(sender, await new DiscoveredDevice().FromDeviceInformation(updatedDevice));
             };
             
             // All handlers are attached before Start so that no early Added or

@@ -28,7 +28,9 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
 
             if (connectionType == 1)
             {
-                var device = await BluetoothDevice.FromBluetoothAddressAsync(address);
+                using var device = await BluetoothDevice.FromBluetoothAddressAsync(address);
+                if (device == null)
+                    return new TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Connection.PairingResult() { Success = false, ErrorCode = 1, ErrorMessage = "Could not find the device. Cannot pair." };
                 // Classic devices are offered only ProvidePin, and the fixed PIN is accepted
                 // without asking the caller.
                 var result = await PairDevice(device.DeviceInformation, DevicePairingKinds.ProvidePin, (pairing, eventArgs) =>
@@ -46,7 +48,9 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
             }
             else if (connectionType == 2)
             {
-                var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
+                using var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
+                if (device == null)
+                    return new TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Connection.PairingResult() { Success = false, ErrorCode = 1, ErrorMessage = "Could not find the device. Cannot pair." };
                 // Only ConfirmPinMatch and ProvidePin are requested, but the handler below also
                 // answers ConfirmOnly and DisplayPin in case the request arrives with those kinds.
                 var result = await PairDevice(device.DeviceInformation, DevicePairingKinds.ConfirmPinMatch | DevicePairingKinds.ProvidePin, async (pairing, eventArgs) =>
@@ -80,12 +84,14 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
                             break;
 
                         case DevicePairingKinds.ConfirmPinMatch:
-                            // We show the PIN here and accept the match.
+                            // We show the PIN here and accept the match only when the user confirms it.
                             System.Console.WriteLine("Confirm Pin Match.");
-                            // The PIN is only written to the console for the user to compare, and
-                            // the match is accepted without waiting for any input.
+                            // The PIN is written to the console, and the caller's callback gives the
+                            // PIN that the target device shows; the match is accepted only when the
+                            // two are the same.
                             System.Console.WriteLine(eventArgs.Pin);
-                            eventArgs.Accept();
+                            if (getBTLEPinFunc.Invoke(address.ToString("X")) == eventArgs.Pin)
+                                eventArgs.Accept();
                             break;
 
                         default:
@@ -142,16 +148,19 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
             // Bluetooth LE. Any other value returns an error before the device is looked up.
             if (connectionType == 1)
             {
-                var device = await BluetoothDevice.FromBluetoothAddressAsync(address);
-                di = device.DeviceInformation;
+                using var device = await BluetoothDevice.FromBluetoothAddressAsync(address);
+                di = device?.DeviceInformation;
             }
             else if (connectionType == 2)
             {
-                var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
-                di = device.DeviceInformation;
+                using var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
+                di = device?.DeviceInformation;
             }
             else
                 return new TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Connection.PairingResult() { Success = false, ErrorCode = 1, ErrorMessage = "Unsupported connection type. Cannot pair." };
+
+            if (di == null)
+                return new TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Connection.PairingResult() { Success = false, ErrorCode = 1, ErrorMessage = "Could not find the device. Cannot unpair." };
 
             // A device that is not paired counts as successfully unpaired, and no unpair call is
             // made.

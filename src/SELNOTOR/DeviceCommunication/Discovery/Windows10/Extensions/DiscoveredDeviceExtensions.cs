@@ -24,8 +24,8 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10.Extensions
 			// Classic Bluetooth device.
 			if (deviceInformation.Properties.ContainsKey("System.Devices.AepService.ProtocolId"))
 			{
-				// This value is cast to Guid below, so a present value that is not a Guid throws
-				// instead of falling back.
+				// This value is cast to Guid? below, so a null value falls back, while a present
+				// value that is not a Guid throws instead of falling back.
 				Object protocolValue = deviceInformation.Properties["System.Devices.AepService.ProtocolId"];
 
 				// Get signal strength if available.
@@ -35,7 +35,7 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10.Extensions
 					signalStrength = (int)deviceInformation.Properties["System.Devices.Aep.SignalStrength"];
 
 				// Classic device
-				if ((Guid)protocolValue == Guid.Parse(BT_CLASSIC_PROTOCOL_ID))
+				if ((Guid?)protocolValue == Guid.Parse(BT_CLASSIC_PROTOCOL_ID))
 				{
 					// FromIdAsync can fail for devices the system cannot open. The catch keeps
 					// discovery going with an UNKNOWN entry that has no address or signal
@@ -43,7 +43,7 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10.Extensions
 					try
 					{
 						// Attempt to create a device using the ID.
-						BluetoothDevice foundDevice = await BluetoothDevice.FromIdAsync(deviceInformation.Id);
+						using BluetoothDevice foundDevice = await BluetoothDevice.FromIdAsync(deviceInformation.Id);
 
 						// Create a new DiscoveredDevice using the device's Bluetooth address.
 						return new DiscoveredDevice()
@@ -69,13 +69,13 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10.Extensions
 				}
 
 				// BLE device in disguise
-				if ((Guid)protocolValue == Guid.Parse(BT_LE_PROTOCOL_ID))
+				if ((Guid?)protocolValue == Guid.Parse(BT_LE_PROTOCOL_ID))
 				{
 					try
 					{
 						// As in the classic branch, the address becomes uppercase hex with no
 						// separators, e.g. 0xA1B2C3 gives "A1B2C3".
-						BluetoothLEDevice foundDevice = await BluetoothLEDevice.FromIdAsync(deviceInformation.Id);
+						using BluetoothLEDevice foundDevice = await BluetoothLEDevice.FromIdAsync(deviceInformation.Id);
 
 						// Create a new DiscoveredDevice using the device's Bluetooth address.
 						return new DiscoveredDevice()

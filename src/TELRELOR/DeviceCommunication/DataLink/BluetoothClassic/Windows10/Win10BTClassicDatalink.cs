@@ -165,6 +165,8 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10 {
 
         public async Task<DisconnectFromDiveComputerResult> Disconnect() {
             if (_btDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected) {
+                _socket.Dispose();
+                _btDevice.Dispose();
                 return new DisconnectFromDiveComputerResult() {
                     Success = false,
                     ErrorMessage = "Computer Already Disconnected",
@@ -172,6 +174,7 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10 {
                 };
             }
 
+            _socket.Dispose();
             _btDevice.Dispose();
             return new DisconnectFromDiveComputerResult() {
                 Success = true,

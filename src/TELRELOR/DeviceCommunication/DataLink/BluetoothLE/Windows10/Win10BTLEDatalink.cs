@@ -62,7 +62,7 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10
 
         public async Task<DataLinkSendResult> SendAsync(byte[] bytes)
         {
-            if (_bluetoothLEDevice == null)
+            if (_bluetoothLEDevice == null || _shearwaterCharacteristic == null)
                 return new DataLinkSendResult()
                 {
                     Success = false,
@@ -181,7 +181,7 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10
                     }
                     else
                     {
-                        if (_bluetoothLEDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
+                        if (_shearwaterCharacteristic == null || _bluetoothLEDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
                         {
                             return new DataLinkReadResult<byte[]>()
                             {
@@ -231,10 +231,12 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10
         {
             // The characteristic is cleared even when the device is already disconnected, so
             // SendAsync can't be used after this call.
+            _shearwaterCharacteristic?.ValueChanged -= OnBtleValueChanged;
             _shearwaterCharacteristic = null;
 
             if (_bluetoothLEDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
             {
+                _bluetoothLEDevice.Dispose();
                 return new DisconnectFromDiveComputerResult()
                 {
                     Success = false,
