@@ -259,17 +259,18 @@ namespace SELNOTOR.DeviceCommunication.Discovery.Windows10
             {
                 //To avoid seperate win32 library as outlined in SO: https://stackoverflow.com/questions/15950750/getting-the-native-device-information-when-scanning-for-bluetooth-le-devices-us
                 //The Removed event does NOT respect the addlProperties, so they have to be explicitly reapplied when querying for information about the device
-                DiscoveredDevice removedDevice;
+                DeviceInformation removedDevice;
                 try
                 {
-                    removedDevice = await new DiscoveredDevice().FromDeviceInformation(await DeviceInformation.CreateFromIdAsync(args.Id, additionalProps, args.Kind));
+                    removedDevice = await DeviceInformation.CreateFromIdAsync(args.Id, additionalProps, args.Kind);
                 }
                 catch (Exception)
                 {
                     // A device that is already gone is reported as an UNKNOWN entry keyed by its system id.
-                    removedDevice = new DiscoveredDevice { Id = args.Id, ConnectionType = DiscoveredDevice.ConnectionTypeEnum.UNKNOWN };
+                    OnDeviceRemoved?.Invoke(sender, new DiscoveredDevice { Id = args.Id, ConnectionType = DiscoveredDevice.ConnectionTypeEnum.UNKNOWN });
+                    return;
                 }
-                OnDeviceRemoved?.Invoke(sender, removedDevice);
+                OnDeviceRemoved?.Invoke(sender, await new DiscoveredDevice().FromDeviceInformation(removedDevice));
             };
             _bluetoothDeviceWatcher.Updated += async (sender, args) =>
             {
