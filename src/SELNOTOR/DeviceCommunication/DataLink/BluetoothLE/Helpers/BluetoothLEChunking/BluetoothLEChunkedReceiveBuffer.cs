@@ -10,8 +10,8 @@ namespace SELNOTOR.DeviceCommunication.DataLink.BluetoothLE.Helpers.BluetoothLEC
     public class BluetoothLEChunkedReceiveBuffer
     {
         /// <summary>
-        /// Each received chunk starts with two header bytes: data[0] is read as the chunk index and
-        /// data[1] as the total count.
+        /// Each received chunk starts with two header bytes, as BluetoothLeChunker writes them:
+        /// data[0] holds the total count and data[1] the chunk index.
         /// </summary>
         public const int HEADER_FRAMES_LENGTH = 2; //2 bytes of header data in header
 
@@ -38,16 +38,16 @@ namespace SELNOTOR.DeviceCommunication.DataLink.BluetoothLE.Helpers.BluetoothLEC
         public void OnData(byte[] data)
         {
             // A chunk shorter than two bytes throws here or at the allocation below.
-            byte currentChunk = data[0];
-            byte totalChunks = data[1];
+            byte totalChunks = data[0];
+            byte currentChunk = data[1];
             // Data starts at 2 bytes to skip the chunked protocol header info
-            byte[] splitData = new byte[data.Length - 2];
-            Array.Copy(data, 2, splitData, 0, data.Length - 2);
+            byte[] splitData = new byte[data.Length - HEADER_FRAMES_LENGTH];
+            Array.Copy(data, HEADER_FRAMES_LENGTH, splitData, 0, data.Length - HEADER_FRAMES_LENGTH);
 
-            // If on chunk 1, create new list and add the bytes to that list
-            if (currentChunk == 0)
+            // If the total count is 0, create new list and add the bytes to that list
+            if (totalChunks == 0)
             {
-                // Chunk index 0 drops anything buffered before and starts a new message.
+                // A total count of 0 drops anything buffered before and starts a new message.
                 _bt_receiveDataBuffer = new List<byte>();
                 foreach (byte b in splitData)
                 {
@@ -69,7 +69,7 @@ namespace SELNOTOR.DeviceCommunication.DataLink.BluetoothLE.Helpers.BluetoothLEC
             }
 
             // Last chunk
-            if (currentChunk == (totalChunks + 1))
+            if (totalChunks == (currentChunk + 1))
                 Complete = true;
         }
     }
