@@ -34,7 +34,7 @@ namespace SELNOTOR.DeviceCommunication.DataLink.BluetoothLE.Helpers.BluetoothLEC
             {
                 // Example: 40 bytes at MTU 20 gives ceil(40/18) = 3 chunks, with 18, 18 and 4
                 // payload bytes.
-                totalChunkedFrames = (int)Math.Ceiling((float)data.Length / (float)(mtuBytes - HEADER_FRAMES_LENGTH));
+                totalChunkedFrames = (int)Math.Ceiling((float)data.Length / (mtuBytes - HEADER_FRAMES_LENGTH));
             }
 
             // Chunk the data into the total number of chunks required
@@ -48,7 +48,7 @@ namespace SELNOTOR.DeviceCommunication.DataLink.BluetoothLE.Helpers.BluetoothLEC
                 byte[] buffer = new byte[Math.Min(bufferLength, data.Length - dataStart) + HEADER_FRAMES_LENGTH];
 
                 // skip the first two bytes of the buffer so that those bytes can be used for chunking
-                Array.Copy(data, dataStart, buffer, 2, Math.Min(bufferLength, data.Length - dataStart));
+                Array.Copy(data, dataStart, buffer, HEADER_FRAMES_LENGTH, Math.Min(bufferLength, data.Length - dataStart));
 
                 // Each new chunk will have a header included
                 buffer[0] = (byte)totalChunkedFrames;
