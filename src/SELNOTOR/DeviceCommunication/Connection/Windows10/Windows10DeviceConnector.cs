@@ -9,6 +9,7 @@ using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Bluetooth.Rfcomm;
 using Windows.Networking.Sockets;
 using Newtonsoft.Json;
+using Assets.Scripts.DeviceCommunication;
 using TELRELOR.DeviceCommunication.Connection;
 using TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10;
 using TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10;
@@ -61,7 +62,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             return new ConnectToDiveComputerResult
             {
                 Success = false,
-                ErrorCode = 2,
+                ErrorCode = ConnectToDiveComputerResult.UNKNOWN_CONNECTION_TYPE,
                 ErrorMessage = $"Cannot connect to dive computer: unknown connection type [{connectionType}]"
             };
         }
@@ -89,7 +90,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 {
                     Success = false,
                     ErrorMessage = $"Could not parse address [{addressString}]",
-                    ErrorCode = 1
+                    ErrorCode = ConnectToDiveComputerResult.COULD_NOT_PARSE_ADDRESS
                 };
             }
 
@@ -101,7 +102,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 {
                     Success = false,
                     ErrorMessage = "Could not connect to device",
-                    ErrorCode = 3
+                    ErrorCode = ConnectToDiveComputerResult.COULD_NOT_CONNECT
                 };
             }
             
@@ -279,14 +280,14 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
 
                     // The service UUID is compared as a Guid, so uppercase and lowercase spellings
                     // match.
-                    if (services.Any(service => service.Uuid == Guid.Parse("9313B260-84D8-45D1-8CCB-BBB3B185AA28")))
+                    if (services.Any(service => service.Uuid == Guid.Parse(Constants.BtleUuids.SERVICE_PCHMP_UP)))
                     {
-                        result.ConnectionProtocols.Add((int) ConnectionType.PCHMP);
+                        result.ConnectionProtocols.Add(ConnectionType.PCHMP);
                     }
 
-                    if (services.Any(service => service.Uuid == Guid.Parse("fe25c237-0ece-443c-b0aa-e02033e7029d")))
+                    if (services.Any(service => service.Uuid == Guid.Parse(Constants.BtleUuids.SERVICE_LEGACY)))
                     {
-                        result.ConnectionProtocols.Add((int) ConnectionType.LEGACY_TORDEFEN);
+                        result.ConnectionProtocols.Add(ConnectionType.LEGACY_TORDEFEN);
                     }
 
                     foreach (var service in services)
@@ -358,7 +359,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 return result;
             }
 
-            if (service.ServiceId.Uuid == Guid.Parse("00001101-0000-1000-8000-00805f9b34fb"))
+            if (service.ServiceId.Uuid == RfcommServiceId.SerialPort.Uuid)
             {
                 result = new QueryConnectionProtocolResult
                 {
@@ -392,7 +393,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 {
                     Success = false,
                     ErrorMessage = $"Could not parse address [{addressString}]",
-                    ErrorCode = 1
+                    ErrorCode = ConnectToDiveComputerResult.COULD_NOT_PARSE_ADDRESS
                 };
             }
             
@@ -425,7 +426,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 {
                     Success = false,
                     ErrorMessage = "Could not connect to bluetooth le device",
-                    ErrorCode = 3
+                    ErrorCode = ConnectToDiveComputerResult.COULD_NOT_CONNECT
                 };
             }
 
@@ -460,16 +461,14 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                     var services = serviceResult.Services;
                     // PCHMP is checked before the legacy service, so it wins when a device offers
                     // both.
-                    if (services.Any(service => service.Uuid == Guid.Parse("9313B260-84D8-45D1-8CCB-BBB3B185AA28")))
+                    if (services.Any(service => service.Uuid == Guid.Parse(Constants.BtleUuids.SERVICE_PCHMP_UP)))
                     {
-                        var pchmpResult = await ConnectToPCHMPService(device, services, getPinFunc);
-                        return pchmpResult;
+                        return await ConnectToPCHMPService(device, services, getPinFunc);
                     }
 
-                    if (services.Any(service => service.Uuid == Guid.Parse("fe25c237-0ece-443c-b0aa-e02033e7029d")))
+                    if (services.Any(service => service.Uuid == Guid.Parse(Constants.BtleUuids.SERVICE_LEGACY)))
                     {
-                        var legacyResult = await ConnectToLegacyService(device, services);
-                        return legacyResult;
+                        return await ConnectToLegacyService(device, services);
                     }
 
                     // Both known service UUIDs are missing, so the device is rejected with
@@ -498,7 +497,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             IReadOnlyList<GattDeviceService> services)
         {
             var service = services.FirstOrDefault(deviceService =>
-                deviceService.Uuid == Guid.Parse("fe25c237-0ece-443c-b0aa-e02033e7029d"));
+                deviceService.Uuid == Guid.Parse(Constants.BtleUuids.SERVICE_LEGACY));
 
             if (service == null)
             {
@@ -510,7 +509,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
                 };
             }
 
-            var up_guid = Guid.Parse("27b7570b-359e-45a3-91bb-cf7e70049bd2");
+            var up_guid = Guid.Parse(Constants.BtleUuids.CHARACTERISTIC_LEGACY);
             GattCharacteristic upCharacteristic;
             try
             {
@@ -621,7 +620,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
             IReadOnlyList<GattDeviceService> services, Func<string, string> getPinFunc)
         {
             var service = services.FirstOrDefault(deviceService =>
-                deviceService.Uuid == Guid.Parse("9313B260-84D8-45D1-8CCB-BBB3B185AA28"));
+                deviceService.Uuid == Guid.Parse(Constants.BtleUuids.SERVICE_PCHMP_UP));
 
             if (service == null)
             {
@@ -639,7 +638,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Windows10
 
             Debug.WriteLine($"session maintain connection: {service.Session.MaintainConnection}");
             // The up characteristic UUID differs from the service UUID only in the first group.
-            var up_guid = Guid.Parse("9313B261-84D8-45D1-8CCB-BBB3B185AA28");
+            var up_guid = Guid.Parse(Constants.BtleUuids.CHARACTERISTIC_PCHMP_UP);
             GattCharacteristic upCharacteristic;
             
             try
