@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
+using TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Connection;
 
 namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
 {
@@ -26,7 +27,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
             if (!ulong.TryParse(addressString, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out ulong address))
                 return new TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Connection.PairingResult() { Success = false, ErrorMessage = "Could not parse address [" + addressString + "]", ErrorCode = 1 };
 
-            if (connectionType == 1)
+            if (connectionType == ConnectionType.BT_CLASSIC)
             {
                 using var device = await BluetoothDevice.FromBluetoothAddressAsync(address);
                 if (device == null)
@@ -46,7 +47,7 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
                     return new TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Connection.PairingResult() { Success = false, ErrorCode = 1, ErrorMessage = $"Could not pair the device. Try pairing from settings({result?.Status})" };
 
             }
-            else if (connectionType == 2)
+            else if (connectionType == ConnectionType.BT_LE)
             {
                 using var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
                 if (device == null)
@@ -146,12 +147,12 @@ namespace SELNOTOR.DeviceCommunication.Connection.Pairing.Windows10
             DeviceInformation di;
             // The connection type codes match PairDeviceAsync: 1 is classic Bluetooth and 2 is
             // Bluetooth LE. Any other value returns an error before the device is looked up.
-            if (connectionType == 1)
+            if (connectionType == ConnectionType.BT_CLASSIC)
             {
                 using var device = await BluetoothDevice.FromBluetoothAddressAsync(address);
                 di = device?.DeviceInformation;
             }
-            else if (connectionType == 2)
+            else if (connectionType == ConnectionType.BT_LE)
             {
                 using var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
                 di = device?.DeviceInformation;
