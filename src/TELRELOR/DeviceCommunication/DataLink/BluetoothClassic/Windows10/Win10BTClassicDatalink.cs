@@ -182,7 +182,7 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothClassic.Windows10 {
         }
 
 
-        public int ConnectionType => 1; //1 = BT Classic, 2 = BTLE
+        public int ConnectionType => TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Connection.ConnectionType.BT_CLASSIC;
         public int ConnectionProtocol => 1;
 
         /// <summary>

@@ -73,7 +73,7 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10
             var chunkedData = new List<byte[]>();
 
             //if PCHMP down on the down char, limit the MTU to 58
-            if (ConnectionProtocol == 1)
+            if (ConnectionProtocol == TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Connection.ConnectionType.PCHMP)
             {
                 // With ConnectionProtocol 1 the chunk size is capped at 60 - 2 = 58 bytes, even
                 // when the session allows a larger PDU; otherwise the session MaxPduSize is used
@@ -253,7 +253,7 @@ namespace TELRELOR.DeviceCommunication.DataLink.BluetoothLE.Windows10
             };
         }
 
-        public int ConnectionType => 2; //1 = BT Classic, 2 = BTLE
+        public int ConnectionType => TELRELOR_CONSOLE_SCHEMA.DeviceCommunication.Connection.ConnectionType.BT_LE;
         public int ConnectionProtocol { get; }
 
         /// <summary>
