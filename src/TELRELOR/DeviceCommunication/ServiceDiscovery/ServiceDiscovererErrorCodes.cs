@@ -1,8 +1,8 @@
 namespace TELRELOR.DeviceCommunication.ServiceDiscovery
 {
     /// <summary>
-    /// Error codes of the LE connect path; codes 1-3 and 8-13 are the ConnectToDiveComputerResult
-    /// constants or literals in the connector and the data links.
+    /// Error codes of the LE connect path; codes 1-3 are the ConnectToDiveComputerResult constants
+    /// where one fits, and the connector and the data links write the rest of 1-3 and 8-13 as literals.
     /// </summary>
     public static class ServiceDiscovererErrorCodes
     {
